@@ -1,0 +1,33 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+ namespace PrisaDex
+{
+    /// <summary>
+    /// This class represents the monitor pane of the Zennelor temperature controller.
+    /// </summary>
+    public partial class ZennelorMk2000BMonitor
+    {
+        private readonly ZennelorMk2000BMonitorViewModel viewModel;
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="ZennelorMk2000BMonitor"/> class. 
+        /// </summary>
+        public ZennelorMk2000BMonitor(ZennelorMk2000BMonitorViewModel viewModel)
+        {
+            InitializeComponent();
+            DataContext = viewModel;
+            this.viewModel = viewModel;
+        }
+
+        /// <summary>
+        /// Any mouse-up on the primary reading opens the setpoint dialog; Execute ignores the
+        /// command's CanExecute check.
+        /// </summary>
+        private void Primary_OnMouseUp(object sender, MouseButtonEventArgs e)
+        {
+            viewModel.ChangeSetpointCommand.Execute();
+        }
+    }
+}
