@@ -14,6 +14,7 @@ using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Interfaces;
 using MCSPlatformCommon.Models;
 using MCSPlatformCommon.Settings;
+using ITimer = PrisaDex.MLInfrastructure.Interfaces.ITimer;
 
 namespace PrisaDex
 {
