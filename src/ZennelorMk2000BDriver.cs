@@ -685,6 +685,23 @@ namespace PrisaDex
             return description;
         }
 
+        /// <summary>
+        /// Runs the finish actions in the order the description gives them: go to the target and
+        /// wait for the settle, then turn off the heaters.
+        /// </summary>
+        private void DoFinishOperations()
+        {
+            if (this.ZennelorSettings.ApplyGoToTemperatureAtFinish)
+            {
+                this.GoToTemperature(this.ZennelorSettings.TargetTemperatureAtFinish);
+            }
+
+            if (this.ZennelorSettings.TurnOffHeatersAtFinish)
+            {
+                this.StopTemperatureControl();
+            }
+        }
+
         private void ApplySettings()
         {
             this.SettleBandInDegrees = ZennelorSettings.SettleBandInDegrees;
