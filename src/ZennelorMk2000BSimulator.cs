@@ -123,8 +123,8 @@ namespace PrisaDex
         public Temperature SetPoint
         {
             get { return this.setPoint; }
-            // The setpoint is kept in Kelvin whatever unit the caller passes.
-            private set { this.setPoint = value.ConvertTo(TemperatureUnits.Kelvin); }
+            // The setpoint is kept in Celsius whatever unit the caller passes.
+            private set { this.setPoint = value.ConvertTo(TemperatureUnits.Celsius); }
         }
 
         /// <summary>
@@ -233,7 +233,7 @@ namespace PrisaDex
         private void SetInitialSimulatorValues()
         {
             this.temperatureStatus = ZennelorTemperatureStatus.Stop;
-            this.setPoint = new Temperature(0, TemperatureUnits.Kelvin);
+            this.SetPoint = new Temperature(0, TemperatureUnits.Kelvin);
             this.RampRateInDegreesPerMinute = MaxRampRateInDegreesPerMinute;
             // The starting temperature is read from settings at each reset, so a settings change
             // takes effect on the next connect.
@@ -296,9 +296,8 @@ namespace PrisaDex
             {
                 this.tickLock = true;
 
-                // The setpoint value is the Kelvin number stored by SetPoint, while
-                // ActualTemperature, the floor and the readings are treated as Celsius in this
-                // loop.
+                // The setpoint value is in Celsius, like ActualTemperature, the floor and the
+                // readings in this loop.
                 var setPointTemperature = this.SetPoint.Value.Value;
 
                 var inHoldRunOrRampRun = this.TemperatureStatus == ZennelorTemperatureStatus.HoldRun
