@@ -20,6 +20,12 @@ namespace PrisaDex
     {
         private IContainerProvider container;
 
+        public void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            // ZennelorMk2000BSettings.ShowProperties navigates to the settings view by this name.
+            containerRegistry.RegisterForNavigation<ZennelorMk2000BSettingsView>();
+        }
+
         public void OnInitialized(IContainerProvider containerProvider)
         {
             container = containerProvider;

@@ -175,6 +175,8 @@ namespace Prism.Modularity
 {
     public interface IModule
     {
+        void RegisterTypes(IContainerRegistry containerRegistry);
+
         void OnInitialized(IContainerProvider containerProvider);
     }
 }
