@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using MCSPlatformCommon.Communicators;
 using MCSPlatformCommon.DataFeed;
 using MCSPlatformCommon.Drivers;
@@ -12,6 +13,7 @@ using PrisaDex.MLInfrastructure.Log;
 using PrisaDex.MLInfrastructure.PrismExtensions;
 using Prism.Ioc;
 using Prism.Regions;
+using ITimer = PrisaDex.MLInfrastructure.Interfaces.ITimer;
 
 namespace PrisaDex.Tests;
 
@@ -113,6 +115,20 @@ internal sealed class Host
         typeof(ZennelorMk2000BDriver).GetMethod("InstantiateDataChannels", BindingFlags.NonPublic | BindingFlags.Instance)!
             .Invoke(driver, null);
         return driver;
+    }
+
+    /// <summary>
+    /// Ticks, pausing a moment each time for a waiting driver, until done or the limit is reached.
+    /// </summary>
+    public bool TickUntil(Func<bool> done, int limit = 3000)
+    {
+        for (var tick = 0; tick < limit && !done(); tick++)
+        {
+            Tick();
+            Thread.Sleep(1);
+        }
+
+        return done();
     }
 
     /// <summary>
