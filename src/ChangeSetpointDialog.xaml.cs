@@ -13,6 +13,12 @@ public partial class ChangeSetpointDialog
     {
         InitializeComponent();
         DataContext = viewModel;
+        // The window closes, and ShowDialog returns, when the view model sets its DialogResult.
+        viewModel.PropertyChanged += (sender, e) =>
+        {
+            if (e.PropertyName == nameof(ChangeSetpointDialogViewModel.DialogResult))
+                DialogResult = viewModel.DialogResult;
+        };
     }
     
     private void SetPointTemperature_OnGotFocus(object sender, RoutedEventArgs e)

@@ -30,6 +30,8 @@ public class ChangeSetpointDialogViewModel : ModelBase
 
         OkCommand = new DelegateCommand(Ok, CanOk);
         CancelCommand = new DelegateCommand(Cancel);
+        // OK's enabled state follows each validation.
+        ErrorsChanged += (sender, e) => OkCommand.RaiseCanExecuteChanged();
 
         // Assigned through the property, not the field, so the initial setpoint is validated and
         // HasErrors is set before the dialog shows.
