@@ -13,19 +13,16 @@ namespace PrisaDex.MCSPlatform.Utilities.ViewModels
     /// </summary>
     public abstract class DeviceSettingsTabViewModelBase : BindableBase
     {
-        private DeviceSettings model;
-
         protected DeviceSettingsTabViewModelBase(IEventAggregator eventAggregator, IGlobalExecutionService globalExecutionService)
         {
         }
 
         public string Title { get; set; }
 
-        public DeviceSettings Model
-        {
-            get => model;
-            set => SetProperty(ref model, value);
-        }
+        /// <summary>
+        /// The settings edited; settings that compare equal may still be other objects.
+        /// </summary>
+        public DeviceSettings Model { get; set; }
 
         /// <summary>
         /// Adopts the "DeviceSettings" parameter as the model and refreshes every binding.
