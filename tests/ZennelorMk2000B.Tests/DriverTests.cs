@@ -49,7 +49,7 @@ public class SimulatedDriverTests
     }
 
     [Fact]
-    public void GoToTemperatureReturnsOnceSettledAtTheSetPoint()
+    public async Task GoToTemperatureReturnsOnceSettledAtTheSetPoint()
     {
         var driver = host.CreateDriver(true);
         driver.Connected = true;
@@ -62,7 +62,7 @@ public class SimulatedDriverTests
             return driver.ControlState == TemperatureControlState.Settled;
         });
 
-        Assert.True(run.Wait(TimeSpan.FromSeconds(5)));
+        await run.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Equal(
             new[] { TemperatureControlState.Ramping, TemperatureControlState.Settling, TemperatureControlState.Settled },
             states.Where(state => state != TemperatureControlState.ControllerOff).Distinct());
