@@ -51,10 +51,7 @@ namespace MCSPlatformCommon.Interfaces
     public class GlobalExecutionService : IGlobalExecutionService
     {
     }
-}
 
-namespace MCSPlatformCommon.Interfaces
-{
     /// <summary>
     /// The host's monitor panes, one a driver under the driver's name, all owned by one window and
     /// refreshed by one timer.
