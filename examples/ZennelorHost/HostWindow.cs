@@ -29,6 +29,7 @@ namespace PrisaDex.Host
             driver.AddToMonitorPane(templateService);
             var template = (MonitorPaneTemplate)templateService.GetTemplate(driver.Name);
             // The pane refreshes while the window is open.
+            template.RefreshTimer.Interval = TimeSpan.FromMilliseconds(ZennelorMk2000BDriver.RefreshTimeInMs);
             template.RefreshTimer.Start();
             Closed += (sender, e) =>
             {
