@@ -234,7 +234,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($"TEMPerature:RPP {value}");
+                Write(FormattableString.Invariant($"TEMPerature:RPP {value}"));
             }
         }
 
@@ -473,7 +473,7 @@ namespace PrisaDex
             }
 
             // The target is always sent in Celsius, whatever units the caller used.
-            Write($"TEMPerature:HOLD {temperature.ConvertTo(TemperatureUnits.Celsius).Value}");
+            Write(FormattableString.Invariant($"TEMPerature:HOLD {temperature.ConvertTo(TemperatureUnits.Celsius).Value}"));
             SetRampingState();
         }
 
@@ -489,8 +489,8 @@ namespace PrisaDex
             }
 
             // The RAMP command takes the target in Celsius and the rate in degrees per minute,
-            // separated by a comma.
-            Write($"TEMPerature:RAMP {temperature.ConvertTo(TemperatureUnits.Celsius).Value},{rampRateInDegreesPerMinute}");
+            // separated by a comma, so the numbers are written with a decimal point on every locale.
+            Write(FormattableString.Invariant($"TEMPerature:RAMP {temperature.ConvertTo(TemperatureUnits.Celsius).Value},{rampRateInDegreesPerMinute}"));
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -185,11 +186,28 @@ public class RealDriverTests
     {
         driver.StartGoToTemperature(new Temperature(373.15, TemperatureUnits.Kelvin));
         driver.StartGoToTemperature(new Temperature(273.15, TemperatureUnits.Kelvin), 5);
-        driver.HeaterPower = 0.5;
+        // A decimal comma in the user's culture stays out of the commands.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            driver.StartGoToTemperature(Temperature.Celsius(100.5));
+            driver.StartGoToTemperature(Temperature.Celsius(0.5), 2.5);
+            driver.HeaterPower = 0.5;
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+
         driver.StopTemperatureControl();
 
         Assert.Equal(
-            new[] { "TEMPerature:HOLD 100", "TEMPerature:RAMP 0,5", "TEMPerature:RPP 0.5", "TEMPerature:STOP" },
+            new[]
+            {
+                "TEMPerature:HOLD 100", "TEMPerature:RAMP 0,5", "TEMPerature:HOLD 100.5", "TEMPerature:RAMP 0.5,2.5",
+                "TEMPerature:RPP 0.5", "TEMPerature:STOP"
+            },
             host.Communicator.Writes);
         Assert.Equal(TemperatureControlState.Ramping, driver.ControlState);
     }
