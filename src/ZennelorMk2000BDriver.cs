@@ -777,12 +777,17 @@ namespace PrisaDex
 
                 this.Log("==>Setpoint ramp task done", Category.Debug);
 
-                // The state Off does not end this loop. It keeps polling until the state is
-                // Settled or the token is cancelled.
-                while (this.ControlState != TemperatureControlState.Settled)
+                // This polls while the state is Ramping or Settling. A settle abandoned when the
+                // controller stops (state Off) ends the wait as a failure.
+                while (this.IsTemperatureRamping)
                 {
                     this.Log("==>Waiting to get to and settle at setpoint", Category.Debug);
                     System.Threading.Tasks.Task.Delay(TimeSpan.FromMilliseconds(RefreshTimeInMs), token).Wait(token);
+                }
+
+                if (this.ControlState != TemperatureControlState.Settled)
+                {
+                    throw new InvalidOperationException($"The temperature did not settle: the control state is {this.ControlState}.");
                 }
 
                 this.Log("==>At setpoint", Category.Debug);
@@ -790,7 +795,15 @@ namespace PrisaDex
 
             // Waiting on the token lets CancelLongRunningProcesses unblock the caller with an
             // OperationCanceledException before the task itself finishes.
-            task.Wait(token);
+            try
+            {
+                task.Wait(token);
+            }
+            catch (AggregateException)
+            {
+                // A faulted task is rethrown below.
+            }
+
             Log("GoToTemperature complete", Category.Info);
             // If the task faulted, the first inner exception is rethrown instead of the
             // AggregateException.

@@ -72,7 +72,7 @@ public class SimulatedDriverTests
     }
 
     [Fact]
-    public void SettlingEndsByTheTimeoutOrGoesOffWhenTheControllerStops()
+    public async Task SettlingEndsByTheTimeoutOrGoesOffWhenTheControllerStops()
     {
         var driver = host.CreateDriver(true, settings =>
         {
@@ -85,12 +85,14 @@ public class SimulatedDriverTests
         Assert.True(host.TickUntil(() => driver.ControlState == TemperatureControlState.Settling, 20));
         Assert.True(host.TickUntil(() => driver.ControlState == TemperatureControlState.Settled, 10));
 
-        driver.StartGoToTemperature(Temperature.Celsius(11));
+        var run = Task.Run(() => driver.GoToTemperature(Temperature.Celsius(11)));
         Assert.True(host.TickUntil(() => driver.ControlState == TemperatureControlState.Settling, 20));
         driver.StopTemperatureControl();
         host.Tick();
 
         Assert.Equal(TemperatureControlState.Off, driver.ControlState);
+        var abandoned = await Assert.ThrowsAsync<InvalidOperationException>(() => run.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.Contains("Off", abandoned.Message);
     }
 
     [Fact]
