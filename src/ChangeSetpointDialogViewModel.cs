@@ -36,6 +36,7 @@ public class ChangeSetpointDialogViewModel : ModelBase
         // Assigned through the property, not the field, so the initial setpoint is validated and
         // HasErrors is set before the dialog shows.
         SetPointTemperature = parameters.SetPointTemperature;
+        RampRateInDegreesPerMinute = parameters.RampRateInDegreesPerMinute;
 
         this.userPreferences = userPreferences;
     }

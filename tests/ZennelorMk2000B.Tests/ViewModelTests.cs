@@ -17,8 +17,9 @@ public class ViewModelTests
         var driver = new Host().CreateDriver(true);
         driver.Connected = true;
         var viewModel = new ChangeSetpointDialogViewModel(
-            new ChangeSetpointDialogParameters(driver.SetPointTemperature),
+            new ChangeSetpointDialogParameters(driver.SetPointTemperature) { RampRateInDegreesPerMinute = 5 },
             new UserPreferences { PreferredTemperatureDigits = 4, PreferredTemperatureUnits = TemperatureUnits.Celsius });
+        Assert.Equal(5, viewModel.RampRateInDegreesPerMinute);
         Assert.False(viewModel.HasErrors);
         Assert.True(viewModel.OkCommand.CanExecute());
         var raised = 0;
