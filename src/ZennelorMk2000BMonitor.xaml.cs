@@ -22,12 +22,13 @@ using System.Windows.Input;
         }
 
         /// <summary>
-        /// Any mouse-up on the primary reading opens the setpoint dialog; Execute ignores the
-        /// command's CanExecute check.
+        /// A mouse-up on the primary reading opens the setpoint dialog while the command can
+        /// execute, that is while the driver is connected.
         /// </summary>
         private void Primary_OnMouseUp(object sender, MouseButtonEventArgs e)
         {
-            viewModel.ChangeSetpointCommand.Execute();
+            if (viewModel.ChangeSetpointCommand.CanExecute())
+                viewModel.ChangeSetpointCommand.Execute();
         }
     }
 }

@@ -71,6 +71,7 @@ namespace PrisaDex
             Setpoint = NotAvailableValue;
             HeaterPower = NotAvailableValue;
             TemperatureStatus = NotAvailableValue;
+            ControlState = NotAvailableValue;
         }
 
         private void AddDataChannelEventHandlers()
