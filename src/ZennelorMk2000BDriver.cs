@@ -166,6 +166,8 @@ namespace PrisaDex
                 }
                 else
                 {
+                    // A failed refresh tick disconnects too, so the timer stops here as well.
+                    this.refreshTimer.Stop();
                     base.Connected = false;
                     this.controlState = TemperatureControlState.ControllerOff;
                 }
@@ -730,6 +732,7 @@ namespace PrisaDex
             DataChannels.Add(ControlStateDataChannelName, StateDataChannel);
 
             TemperatureStatusDataChannel = new DataChannel(Name, TemperatureStatusDataChannelName, TemperatureStatusDataChannelName, DataType.Int32, RefreshTimeInMs);
+            DataChannels.Add(TemperatureStatusDataChannelName, TemperatureStatusDataChannel);
 
             // Only channels added to DataChannels are registered with the data feed engine.
             this.dataFeedEngine.AddRange(DataChannels.Values);
